@@ -20,7 +20,7 @@ namespace KcpSharp
         }
         protected override void OnDestroy()
         {
-
+            mSocket.Close();
         }
         protected override void OnPacketQueued()
         {
@@ -49,10 +49,13 @@ namespace KcpSharp
             while (!mSendQueue.Empty())
             {
                 OutgoingPacket op = mSendQueue.Pop();
-                ArraySegment<byte> seg = DoSendFilters(op.segment);
+                // Send already ran the send filters on the queued packet.
+                ArraySegment<byte> seg = op.segment;
                 try
                 {
                     mSocket.SendTo(seg.Array, seg.Offset, seg.Count, SocketFlags.None, op.remote);
+                    Interlocked.Increment(ref mPacketSentNum);
+                    Interlocked.Increment(ref mTotalPacketSentNum);
                 }
                 catch (Exception ex)
                 {
