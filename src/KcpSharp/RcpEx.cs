@@ -99,11 +99,11 @@ namespace KcpSharp
             // nowTs. The segment is held by reference until then, so its array must not be reused
             // earlier.
             m_atomDataCache.Push(cmd);
-            return data.Count - data.Offset;
+            return data.Count;
         }
         public int Recv(ArraySegment<byte> data)
         {
-            int recved = m_buffer.Get(data.Array, data.Offset, data.Count - data.Offset);
+            int recved = m_buffer.Get(data.Array, data.Offset, data.Count);
 
             return recved;
         }
@@ -115,7 +115,7 @@ namespace KcpSharp
             while (!m_atomDataCache.Empty())
             {
                 PutCmd cmd = m_atomDataCache.Pop();
-                m_buffer.Put(cmd.nowTs, cmd.data.Array, cmd.data.Offset, cmd.data.Count - cmd.data.Offset);
+                m_buffer.Put(cmd.nowTs, cmd.data.Array, cmd.data.Offset, cmd.data.Count);
             }
             m_buffer.Update(current_, m_flusher, m_redundant);
         }
