@@ -48,7 +48,7 @@ public class EchoEndpoint
         Rcp.Update(now);
     }
 
-    private static int FreePort()
+    public static int FreePort()
     {
         using (Socket probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
         {

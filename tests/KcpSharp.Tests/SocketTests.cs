@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using KcpSharp;
@@ -11,15 +10,6 @@ using Xunit;
 
 public class SocketTests
 {
-	private static int FreePort()
-	{
-		using (Socket probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
-		{
-			probe.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-			return ((IPEndPoint)probe.LocalEndPoint).Port;
-		}
-	}
-
 	private static BlockingCollection<byte[]> Listen(DgramSocket socket)
 	{
 		BlockingCollection<byte[]> received = new BlockingCollection<byte[]>();
@@ -36,8 +26,8 @@ public class SocketTests
 	[Fact]
 	public void XorFilteredDatagramsArriveAsSentAndAreCounted()
 	{
-		int portB = FreePort();
-		using (AsyncDgramSocket a = new AsyncDgramSocket(FreePort()))
+		int portB = EchoEndpoint.FreePort();
+		using (AsyncDgramSocket a = new AsyncDgramSocket(EchoEndpoint.FreePort()))
 		using (AsyncDgramSocket b = new AsyncDgramSocket(portB))
 		{
 			foreach (DgramSocket socket in new DgramSocket[] { a, b })
@@ -63,8 +53,8 @@ public class SocketTests
 	[Fact]
 	public void PackFilterMarkerIsDroppedByUnPackFilter()
 	{
-		int portB = FreePort();
-		using (AsyncDgramSocket a = new AsyncDgramSocket(FreePort()))
+		int portB = EchoEndpoint.FreePort();
+		using (AsyncDgramSocket a = new AsyncDgramSocket(EchoEndpoint.FreePort()))
 		using (AsyncDgramSocket b = new AsyncDgramSocket(portB))
 		{
 			b.AddRecvFilter(DgramSocket.UnPackFilter);
@@ -79,10 +69,10 @@ public class SocketTests
 	[Fact]
 	public void ClosedSocketFreesItsPortAndSendsNothing()
 	{
-		int port = FreePort();
+		int port = EchoEndpoint.FreePort();
 		AsyncDgramSocket first = new AsyncDgramSocket(port);
-		Assert.Throws<Exception>(() => first.Create(FreePort()));
-		Assert.Throws<Exception>(() => first.Create(new IPEndPoint(IPAddress.Any, FreePort())));
+		Assert.Throws<Exception>(() => first.Create(EchoEndpoint.FreePort()));
+		Assert.Throws<Exception>(() => first.Create(new IPEndPoint(IPAddress.Any, EchoEndpoint.FreePort())));
 		first.Close();
 		Assert.True(first.Closed);
 
