@@ -27,7 +27,7 @@ public class EchoEndpoint
         Socket.AddRecvFilter(DgramSocket.doXorFilter);
         // The receive callback runs on the socket's thread and its buffer is reused: copy the
         // datagram and hand it to the loop's thread.
-        Socket.EventPacketReceived += (sender, remote, seg) => m_received.Push(new List<byte>(seg).ToArray());
+        Socket.EventPacketReceived += (sender, remote, seg) => m_received.Push(Utils.CloneSegment(seg).Array);
     }
 
     public void Connect(EchoEndpoint peer)
