@@ -72,17 +72,17 @@ public static class ReliableDefines
         return (uint)(((ulong)stopSequenceNo + 0xffffffffUL - startSequenceNo) % 0xffffffffUL);
     }
     /// <summary>
-    /// True when sn is at or before recvNextSn. Near either end of the range, values above
-    /// 0x7FFFFFFF also count as before it, across the wrap.
+    /// True when sn is at or before recvNextSn. Just past the wrap, values above 0x7FFFFFFF also
+    /// count as before it; just before the wrap, values up to 0x7FFFFFFF count as after it.
     /// </summary>
     public static bool NeedAckSequenceNo(uint recvNextSn, uint sn, ushort windowSize)
     {
         if (recvNextSn < windowSize)
             return sn <= recvNextSn || sn > 0x7FFFFFFF;
-        else if (recvNextSn >= windowSize && sn < 0xffffffff - windowSize)
+        else if (recvNextSn >= windowSize && recvNextSn < 0xffffffff - windowSize)
             return sn <= recvNextSn;
         else
-            return sn <= recvNextSn || sn > 0x7FFFFFFF;
+            return sn <= recvNextSn && sn > 0x7FFFFFFF;
     }
 
 

@@ -55,6 +55,9 @@ public class PartsTests
 		Assert.False(ReliableDefines.NeedAckSequenceNo(100, 101, 64));
 		Assert.True(ReliableDefines.NeedAckSequenceNo(5, 0xfffffff0, 64));
 		Assert.False(ReliableDefines.NeedAckSequenceNo(5, 6, 64));
+		Assert.True(ReliableDefines.NeedAckSequenceNo(0xfffffff0, 0xffffffe0, 64));
+		Assert.False(ReliableDefines.NeedAckSequenceNo(0xfffffff0, 0xfffffff5, 64));
+		Assert.False(ReliableDefines.NeedAckSequenceNo(0xfffffff0, 3, 64));
 	}
 
 	[Fact]
