@@ -156,11 +156,8 @@ namespace KcpSharp
         {
             if (Closed)
                 return;
-            ArraySegment<byte> tmp = DoSendFilters(seg);
-            // A filter that returns the caller's array would leave the queued packet sharing the
-            // caller's memory, so the packet is copied.
-            if (tmp.Array == seg.Array)
-                tmp = Utils.CloneSegment(seg);
+            // The filters run on a copy, so an in-place filter leaves the caller's array as it was.
+            ArraySegment<byte> tmp = DoSendFilters(Utils.CloneSegment(seg));
             mSendQueue.Push(new OutgoingPacket(remote, tmp));
             OnPacketQueued();
         }

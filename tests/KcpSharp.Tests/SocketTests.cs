@@ -41,6 +41,7 @@ public class SocketTests
 			byte[] data = Encoding.ASCII.GetBytes("--hello");
 			a.Send("127.0.0.1", portB, new ArraySegment<byte>(data, 2, 5));
 			Assert.Equal("hello", Encoding.ASCII.GetString(Next(received)));
+			Assert.Equal("--hello", Encoding.ASCII.GetString(data));
 			a.Send(new IPEndPoint(IPAddress.Loopback, portB), new ArraySegment<byte>(Encoding.ASCII.GetBytes("world")));
 			Assert.Equal("world", Encoding.ASCII.GetString(Next(received)));
 
