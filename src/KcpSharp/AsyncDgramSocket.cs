@@ -70,17 +70,17 @@ namespace KcpSharp
             if (Closed)
                 return;
             // Only one receive is pending at a time, always into the shared mReceiveBuffer.
-            mSocket.BeginReceiveFrom(mReceiveBuffer, 0, mReceiveBuffer.Length, SocketFlags.None, ref mReceiveEndpoint, new AsyncCallback(OnReceiveCompleted), this);
+            mSocket.BeginReceiveFrom(mReceiveBuffer, 0, mReceiveBuffer.Length, SocketFlags.None, ref mReceiveEndpoint, new AsyncCallback(OnReceiveCompleted), mSocket);
         }
         private void OnReceiveCompleted(IAsyncResult ir)
         {
-            // Any exception in this block, including one thrown by a handler, ends the receive
-            // loop because StartReceive is then not reached.
+            // An exception in this block, such as a failed receive or one thrown by a handler, is
+            // logged, and the catch starts the next receive.
             try
             {
-                // After Close, mSocket may be null, so the callback returns without ending the
-                // receive or starting a new one.
-                if (Closed)
+                // After Close, mSocket may be null, and after Close and Create it is another socket,
+                // so the callback returns without ending the receive or starting a new one.
+                if (Closed || ir.AsyncState != mSocket)
                     return;
                 int size = mSocket.EndReceiveFrom(ir, ref mReceiveEndpoint);
                 if (size > 0)
@@ -98,6 +98,7 @@ namespace KcpSharp
             catch (Exception ex)
             {
                 Debug.LogErrorFormat("udp recv done,{0}", ex.Message);
+                StartReceive();
             }
         }
     }

@@ -48,6 +48,13 @@ public class SocketTests
 			Assert.Equal((2, 0, 0, 2), (a.PacketSentNum, a.PacketRcvdNum, b.PacketSentNum, b.PacketRcvdNum));
 			Assert.True(DgramSocket.TotalPacketSentNum >= totalSent + 2);
 			Assert.True(DgramSocket.TotalPacketRcvdNum >= totalRcvd + 2);
+
+			// A handler that throws is logged, and the next datagram is still received.
+			b.EventPacketReceived += (sender, remote, seg) => throw new InvalidOperationException();
+			a.Send(new IPEndPoint(IPAddress.Loopback, portB), new ArraySegment<byte>(new byte[] { 1 }));
+			Assert.Equal(new byte[] { 1 }, Next(received));
+			a.Send(new IPEndPoint(IPAddress.Loopback, portB), new ArraySegment<byte>(new byte[] { 2 }));
+			Assert.Equal(new byte[] { 2 }, Next(received));
 		}
 	}
 
