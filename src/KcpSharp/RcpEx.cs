@@ -127,7 +127,19 @@ namespace KcpSharp
             // time of the last Update, not the arrival time.
             int size = datalen - ReliableDefines.DATAGRAM_CONV_SIZEOF - ReliableDefines.DATAGAM_CRC_SIZEOF;
             if (size > 0)
+            {
+                if (m_enableChecksum)
+                {
+                    // A datagram whose CRC doesn't match its conv id and body is dropped.
+                    ushort checksum = 0;
+                    ReliableDefines.Deserialize(ref checksum, data, offset + datalen - ReliableDefines.DATAGAM_CRC_SIZEOF);
+                    m_inputCrc16.Reset();
+                    m_inputCrc16.ProcessBytes(data, offset, datalen - ReliableDefines.DATAGAM_CRC_SIZEOF);
+                    if (m_inputCrc16.Checksum != checksum)
+                        return -1;
+                }
                 m_buffer.Input(current, data, offset + ReliableDefines.DATAGRAM_CONV_SIZEOF, size);
+            }
             else if (size == 0)
             {
                 // Reached for a 10-byte datagram, conv id and CRC only, which is taken as a close

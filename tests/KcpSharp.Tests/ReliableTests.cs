@@ -126,7 +126,7 @@ public class ReliableTests
 	}
 
 	[Fact]
-	public void TenByteDatagramClosesAndShorterOneIsIgnored()
+	public void TenByteDatagramClosesAndShortOrGarbledOnesAreIgnored()
 	{
 		Link link = new Link();
 		int closed = 0;
@@ -134,5 +134,15 @@ public class ReliableTests
 		Assert.Equal(0, closed);
 		link.A.Input(new byte[12], 1, 10, () => ++closed);
 		Assert.Equal(1, closed);
+
+		// A datagram garbled on the way fails its CRC and is dropped; the intact one is taken.
+		link.A.Send(0, new ArraySegment<byte>(new byte[] { 1, 2, 3 }));
+		link.A.Update(1);
+		byte[] frame = link.ToB[0], garbled = (byte[])frame.Clone();
+		garbled[frame.Length - 3] ^= 1;
+		Assert.Equal(-1, link.B.Input(garbled, 0, garbled.Length, null));
+		Assert.Equal(0, link.B.PeekSize());
+		Assert.Equal(0, link.B.Input(frame, 0, frame.Length, null));
+		Assert.Equal(3, link.B.PeekSize());
 	}
 }
