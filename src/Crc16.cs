@@ -21,13 +21,13 @@ public class Crc16
 
 	public void ProcessBytes(byte[] data, int startIndex, int length)
 	{
-		int num = startIndex + length;
-		for (int i = startIndex; i < num; i++)
+		int end = startIndex + length;
+		for (int i = startIndex; i < end; i++)
 		{
 			// The running total's low byte, mixed with the input byte, selects the table entry.
-			byte value = (byte)((int)this.m_checksum ^ (int)data[i]);
+			byte index = (byte)(this.m_checksum ^ data[i]);
 			this.m_checksum >>= 8;
-			this.m_checksum ^= Crc16.Crc16Table[(int)value];
+			this.m_checksum ^= Crc16.Crc16Table[index];
 		}
 	}
 
@@ -38,9 +38,9 @@ public class Crc16
 
 	public void ProcessByte(byte value)
 	{
-		byte value2 = (byte)((int)this.m_checksum ^ (int)value);
+		byte index = (byte)(this.m_checksum ^ value);
 		this.m_checksum >>= 8;
-		this.m_checksum ^= Crc16.Crc16Table[(int)value2];
+		this.m_checksum ^= Crc16.Crc16Table[index];
 	}
 
 	public void Reset()
@@ -50,67 +50,67 @@ public class Crc16
 
 	private static byte reflect8(byte x)
 	{
-		byte b = 0;
+		byte result = 0;
 		int i = 0;
 		while (i < 8)
 		{
 			if ((x & 1) != 0)
 			{
-				b |= (byte)(1 << 7 - i);
+				result |= (byte)(1 << 7 - i);
 			}
 			i++;
 			x >>= 1;
 		}
-		return b;
+		return result;
 	}
 
 	private static ushort reflect16(ushort x)
 	{
-		ushort num = 0;
+		ushort result = 0;
 		int i = 0;
 		while (i < 16)
 		{
 			if ((x & 1) != 0)
 			{
-				num |= (ushort)(1 << 15 - i);
+				result |= (ushort)(1 << 15 - i);
 			}
 			i++;
-			x = (ushort)((int)x >> 1);
+			x >>= 1;
 		}
-		return num;
+		return result;
 	}
 
 	private static ushort[] MakeCrcTable()
 	{
-		ushort[] array = new ushort[256];
-		byte b = 0;
+		ushort[] table = new ushort[256];
+		byte value = 0;
 		// The do-while over a byte ends when it wraps back to 0, so all 256 entries are filled.
 		do
 		{
-			ushort num = 0;
-			for (byte b2 = 128; b2 != 0; b2 >>= 1)
+			ushort remainder = 0;
+			for (byte bit = 0x80; bit != 0; bit >>= 1)
 			{
-				if ((b & b2) != 0)
+				if ((value & bit) != 0)
 				{
-					num ^= 32768;
+					remainder ^= 0x8000;
 				}
-				if ((num & 32768) != 0)
+				if ((remainder & 0x8000) != 0)
 				{
-					num <<= 1;
-					num ^= 32773;
+					remainder <<= 1;
+					remainder ^= 0x8005;
 				}
 				else
 				{
-					num <<= 1;
+					remainder <<= 1;
 				}
 			}
 			// Storing the reflected remainder at the reflected index lets the update loop shift
 			// right, processing each byte low bit first.
-			array[(int)Crc16.reflect8(b)] = Crc16.reflect16(num);
-			b = (byte)(b + 1);
+			table[Crc16.reflect8(value)] = Crc16.reflect16(remainder);
+			value++;
 		}
-		while (b != 0);
-		return array;
+		while (value != 0);
+		return table;
 	}
 
 	private static ushort[] Crc16Table = Crc16.MakeCrcTable();
