@@ -44,7 +44,7 @@ public class ReliableFlusher
     public void Push(ReliableDefines.DatagramHead head, ReliableDefines.DatagramAck ack)
     {
         // An ACK takes 9 bytes: command byte, sn and ts.
-        check(head, 1 + 4 * 2);
+        check(head, ReliableDefines.DATAGRAM_CMD_SIZEOF + ReliableDefines.DATAGRAM_ACK_SIZEOF);
         byte cmd = ReliableDefines.DATAGRAM_CMD_ACK;
         offset = ReliableDefines.Serialize(cmd, buffer, offset);
         offset = ReliableDefines.Serialize(ack.sn, buffer, offset);
@@ -52,7 +52,7 @@ public class ReliableFlusher
     }
     public void Push(ReliableDefines.DatagramHead head, ReliableDefines.DatagramSendData data)
     {
-        check(head, 1 + 4 + 2 + data.len);
+        check(head, ReliableDefines.DATAGRAM_CMD_SIZEOF + ReliableDefines.DATAGRAM_DATA_HEAD_SIZEOF + data.len);
         byte cmd = ReliableDefines.DATAGRAM_CMD_PSH;
         offset = ReliableDefines.Serialize(cmd, buffer, offset);
         offset = ReliableDefines.Serialize(data.sn, buffer, offset);
