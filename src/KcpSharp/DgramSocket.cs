@@ -157,8 +157,8 @@ namespace KcpSharp
             if (Closed)
                 return;
             // The filters run on a copy, so an in-place filter leaves the caller's array as it was.
-            ArraySegment<byte> tmp = DoSendFilters(Utils.CloneSegment(seg));
-            mSendQueue.Push(new OutgoingPacket(remote, tmp));
+            seg = DoSendFilters(Utils.CloneSegment(seg));
+            mSendQueue.Push(new OutgoingPacket(remote, seg));
             OnPacketQueued();
         }
         public void Close()

@@ -103,9 +103,7 @@ namespace KcpSharp
         }
         public int Recv(ArraySegment<byte> data)
         {
-            int recved = m_buffer.Get(data.Array, data.Offset, data.Count);
-
-            return recved;
+            return m_buffer.Get(data.Array, data.Offset, data.Count);
         }
         public void Update(uint current_)
         {
@@ -156,9 +154,7 @@ namespace KcpSharp
         }
         public int PeekSize()
         {
-            int size = m_buffer.peekSize();
-
-            return size;
+            return m_buffer.peekSize();
         }
     }
     
