@@ -62,7 +62,7 @@ public static class ReliableDefines
     /// </summary>
     public static uint CalcNextSequenceNo(uint sn, uint diff = 1)
     {
-        return (uint)(((ulong)sn + (ulong)diff) % 0xffffffff);
+        return (uint)(((ulong)sn + diff) % 0xffffffff);
     }
     /// <summary>
     /// Forward distance from start to stop: from 0xfffffffd to 1 it is 3.
@@ -145,7 +145,7 @@ public static class ReliableDefines
         element = 0;
         uint a = 0;
         index = Deserialize(ref a, buffer, index);
-        element |= (uint)(0xffffffff & a);
+        element |= 0xffffffff & a;
         a = 0;
         index = Deserialize(ref a, buffer, index);
         element |= (ulong)(0xffffffff & a) << 32;
